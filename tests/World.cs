@@ -80,12 +80,12 @@ namespace ChestReach.Tests
         protected static int Count(Container chest, ItemDrop drop) => chest.GetInventory().CountItems(drop.m_itemData.m_shared.m_name);
 
         /// <summary>A player-built component with its network object, at x metres along the x axis.</summary>
-        protected static T Piece<T>(string prefab, float x) where T : Component
+        protected static T Piece<T>(string prefab, float x, long creator = Me) where T : Component
         {
             GameObject go = new GameObject(prefab + "(Clone)");
             go.transform.position = new Vector3(x, 0f, 0f);
             go.AddComponent<ZNetView>();
-            go.AddComponent<Piece>().m_creator = Me;
+            go.AddComponent<Piece>().m_creator = creator;
             return go.AddComponent<T>();
         }
 
