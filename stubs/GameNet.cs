@@ -75,17 +75,18 @@ public class ZRoutedRpc
 
     public void Register<T>(string name, Action<long, T> f) => m_handlers[name] = (sender, args) => f(sender, (T)args[0]);
 
-    /// <summary>A package goes as its bytes, as on the network.</summary>
+    // A package goes as its bytes, as on the network.
+    private static object[] Sent(object[] parameters) => Array.ConvertAll(parameters, p => p is ZPackage pkg ? new ZPackage(pkg.GetArray()) : p);
+
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
-        object[] args = Array.ConvertAll(parameters, p => p is ZPackage pkg ? new ZPackage(pkg.GetArray()) : p);
-        s_sent.Add(new RoutedCall { m_target = targetPeerID, m_method = methodName, m_args = args });
+        s_sent.Add(new RoutedCall { m_target = targetPeerID, m_method = methodName, m_args = Sent(parameters) });
     }
 
     /// <summary>The host's part: a call that another peer sent arrives at the handler registered for it.</summary>
     public void Deliver(long sender, string methodName, params object[] parameters)
     {
-        if (m_handlers.TryGetValue(methodName, out Action<long, object[]> handler)) { handler(sender, parameters); }
+        if (m_handlers.TryGetValue(methodName, out Action<long, object[]> handler)) { handler(sender, Sent(parameters)); }
     }
 }
 
