@@ -80,6 +80,9 @@ System.Console.WriteLine("Before the craft: " + Counts());
 InventoryGui.instance.Show();
 InventoryGui.instance.m_selectedRecipe = recipe;
 InventoryGui.instance.OnCraftPressed();
-Frames.Run(2f);
+for (int frame = 0; frame < 100 && player.GetInventory().CountItems("$item_torch") == 0; frame++)
+{
+    Frames.Step();
+}
 System.Console.WriteLine("Messages: " + string.Join(" | ", player.m_messages));
 System.Console.WriteLine("After the craft: " + Counts());

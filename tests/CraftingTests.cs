@@ -65,9 +65,7 @@ namespace ChestReach.Tests
         public void AChestEmptiedAfterThePressLeavesTheCraftShortWithNothingTaken()
         {
             Container chest = Chest(12f, (resin, 3));
-            InventoryGui.instance.Show();
-            InventoryGui.instance.m_selectedRecipe = Recipe(torch, (resin, 3));
-            InventoryGui.instance.OnCraftPressed();
+            Craft(Recipe(torch, (resin, 3)), 0f);
             chest.GetInventory().RemoveItem("$item_resin", 2);
             Frames.Run(1.5f);
 
