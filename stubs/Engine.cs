@@ -70,15 +70,7 @@ namespace UnityEngine
             return all.Length > 0 ? all[0] : null;
         }
 
-        public T[] GetComponents<T>() where T : class
-        {
-            List<T> found = new List<T>();
-            foreach (Component c in m_components)
-            {
-                if (!c.m_destroyed && c is T t) { found.Add(t); }
-            }
-            return found.ToArray();
-        }
+        public T[] GetComponents<T>() where T : class => Frames.Live<T>(m_components);
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -238,10 +230,13 @@ namespace UnityEngine
 
         internal static void Add(Component c) => s_all.Add(c);
 
-        internal static T[] All<T>() where T : Object
+        internal static T[] All<T>() where T : Object => Live<T>(s_all);
+
+        /// <summary>The live components of the list that are a T.</summary>
+        internal static T[] Live<T>(List<Component> components) where T : class
         {
             List<T> found = new List<T>();
-            foreach (Component c in s_all)
+            foreach (Component c in components)
             {
                 if (!c.m_destroyed && c is T t) { found.Add(t); }
             }

@@ -264,6 +264,8 @@ public class InventoryGui : MonoBehaviour
 
     private int Quality(ItemDrop.ItemData upgrade) => upgrade == null ? 1 : upgrade.m_quality + 1;
 
+    private int Amount(bool multiCraft) => multiCraft ? m_multiCraftAmount : 1;
+
     private static bool FreeCraft(Player player) => player.NoCostCheat() || ZoneSystem.Key(GlobalKeys.NoCraftCost);
 
     /// <summary>The craft button: starts the craft timer, when the player has what the recipe needs.</summary>
@@ -271,7 +273,7 @@ public class InventoryGui : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (m_selectedRecipe == null || player == null) { return; }
-        int amount = m_multiCraft ? m_multiCraftAmount : 1;
+        int amount = Amount(m_multiCraft);
         if (!FreeCraft(player) && !player.HaveRequirementItems(m_selectedRecipe, false, Quality(m_selectedUpgradeItem), amount)) { return; }
         m_craftRecipe = m_selectedRecipe;
         m_craftUpgradeItem = m_selectedUpgradeItem;
@@ -287,7 +289,7 @@ public class InventoryGui : MonoBehaviour
             for (int i = 0; i < m_recipeRequirementList.Length; i++)
             {
                 Piece.Requirement req = i < m_selectedRecipe.m_resources.Length ? m_selectedRecipe.m_resources[i] : null;
-                SetupRequirement(m_recipeRequirementList[i], req, player, true, Quality(m_selectedUpgradeItem), m_multiCraft ? m_multiCraftAmount : 1);
+                SetupRequirement(m_recipeRequirementList[i], req, player, true, Quality(m_selectedUpgradeItem), Amount(m_multiCraft));
             }
         }
         if (m_craftTimer < 0f || m_craftRecipe == null) { return; }
@@ -301,7 +303,7 @@ public class InventoryGui : MonoBehaviour
     private void DoCrafting(Player player)
     {
         int quality = Quality(m_craftUpgradeItem);
-        int amount = m_multiCrafting ? m_multiCraftAmount : 1;
+        int amount = Amount(m_multiCrafting);
         bool free = FreeCraft(player);
         if (!free && !player.HaveRequirementItems(m_craftRecipe, false, quality, amount))
         {
