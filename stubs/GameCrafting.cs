@@ -36,6 +36,11 @@ public class Player : Humanoid
 
     private static string Name(Piece.Requirement req) => req.m_resItem.m_itemData.m_shared.m_name;
 
+    // Upgrade-only materials count only at a station that upgrades, the others only where it does not;
+    // by hand, upgrade-only materials never count.
+    private bool Counts(Piece.Requirement req) => req.m_resItem != null
+        && (m_currentStation != null ? m_currentStation.m_upgrader == req.m_upgraderResource : !req.m_upgraderResource);
+
     /// <summary>
     /// IsKnown: every material is known. CanAlmostBuild: the piece's station is known and some of each
     /// material is carried. CanBuild: the station is in range (unless NoWorkbench), and all materials are
@@ -105,15 +110,15 @@ public class Player : Humanoid
     }
 
     /// <summary>
-    /// Whether the inventory holds each material for the quality level and the amount, or with
-    /// discover whether each is known. A recipe that needs only one ingredient needs one of them.
+    /// Whether the inventory holds each material that counts here for the quality level and the amount,
+    /// or with discover whether each is known. A recipe that needs only one ingredient needs one of them.
     /// </summary>
     public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount)
     {
         bool any = false;
         foreach (Piece.Requirement req in piece.m_resources)
         {
-            if (req.m_resItem == null) { continue; }
+            if (!Counts(req)) { continue; }
             bool have = discover ? m_knownMaterial.Contains(Name(req))
                 : m_inventory.CountItems(Name(req)) >= req.GetAmount(qualityLevel) * amount;
             if (have) { any = true; }
@@ -126,7 +131,7 @@ public class Player : Humanoid
     {
         foreach (Piece.Requirement req in requirements)
         {
-            if (req.m_resItem == null) { continue; }
+            if (!Counts(req)) { continue; }
             int amount = req.GetAmount(qualityLevel) * multiplier;
             if (amount > 0) { m_inventory.RemoveItem(Name(req), amount, itemQuality); }
         }

@@ -99,6 +99,28 @@ namespace ChestReach.Tests
         }
 
         [Fact]
+        public void UpgradeOnlyMaterialsCountOnlyAtAStationThatUpgrades()
+        {
+            ItemDrop stone = Item("Stone");
+            Container chest = Chest(12f, (wood, 5), (stone, 5));
+            Recipe recipe = Recipe(torch, (wood, 2), (stone, 1));
+            recipe.m_resources[1].m_upgraderResource = true;
+
+            // By hand the upgrade-only stone is not taken.
+            Craft(recipe);
+            Assert.Equal(1, Has(torch));
+            Assert.Equal((3, 5), (Count(chest, wood), Count(chest, stone)));
+
+            // At a station that upgrades only the stone counts: the wood carried stays.
+            Give(wood, 2);
+            bench.m_upgrader = true;
+            player.m_currentStation = bench;
+            Craft(recipe);
+            Assert.Equal((2, 2), (Has(torch), Has(wood)));
+            Assert.Equal((3, 4), (Count(chest, wood), Count(chest, stone)));
+        }
+
+        [Fact]
         public void ARecipeNeedingOneIngredientIsLeftToTheGame()
         {
             Container chest = Chest(12f, (resin, 5));
