@@ -2296,12 +2296,9 @@ namespace ChestReach
                     // Full, the game's own check
                     if (Mathf.CeilToInt(fuel) >= __instance.m_maxFuel) { return true; }
 
-                    Fireplace fp = __instance;
-                    Humanoid u = user;
-                    bool a = alt;
                     if (plugin.BeforeStation(user, __instance,
                             ChestReachPlugin.Names(__instance.m_fuelItem),
-                            delegate { fp.Interact(u, false, a); }, out __state))
+                            delegate { __instance.Interact(user, false, alt); }, out __state))
                     {
                         return true;
                     }
@@ -2337,12 +2334,9 @@ namespace ChestReach
                 if (plugin == null || item != null || !plugin.StationsOn(plugin._cfgRefuel)) { return true; }
                 try
                 {
-                    Smelter sm = __instance;
-                    Switch s = sw;
-                    Humanoid u = user;
                     if (plugin.BeforeStation(user, __instance,
                             ChestReachPlugin.Names(__instance.m_fuelItem),
-                            delegate { ChestReachPlugin._smelterAddFuel.Invoke(sm, new object[] { s, u, null }); }, out __state))
+                            delegate { ChestReachPlugin._smelterAddFuel.Invoke(__instance, new object[] { sw, user, null }); }, out __state))
                     {
                         return true;
                     }
@@ -2384,11 +2378,8 @@ namespace ChestReach
                             names.Add(c.m_from.m_itemData.m_shared.m_name);
                         }
                     }
-                    Smelter sm = __instance;
-                    Switch s = sw;
-                    Humanoid u = user;
                     if (plugin.BeforeStation(user, __instance, names,
-                            delegate { ChestReachPlugin._smelterAddOre.Invoke(sm, new object[] { s, u, null }); }, out __state))
+                            delegate { ChestReachPlugin._smelterAddOre.Invoke(__instance, new object[] { sw, user, null }); }, out __state))
                     {
                         return true;
                     }
@@ -2423,12 +2414,9 @@ namespace ChestReach
                 if (plugin == null || item != null || !plugin.StationsOn(plugin._cfgRefuel) || !__instance.m_useFuel) { return true; }
                 try
                 {
-                    CookingStation cs = __instance;
-                    Switch s = sw;
-                    Humanoid u = user;
                     if (plugin.BeforeStation(user, __instance,
                             ChestReachPlugin.Names(__instance.m_fuelItem),
-                            delegate { ChestReachPlugin._cookingAddFuel.Invoke(cs, new object[] { s, u, null }); }, out __state))
+                            delegate { ChestReachPlugin._cookingAddFuel.Invoke(__instance, new object[] { sw, user, null }); }, out __state))
                     {
                         return true;
                     }
@@ -2473,10 +2461,8 @@ namespace ChestReach
                             names.Add(c.m_from.m_itemData.m_shared.m_name);
                         }
                     }
-                    CookingStation cs = __instance;
-                    Humanoid u = user;
                     if (plugin.BeforeStation(user, __instance, names,
-                            delegate { ChestReachPlugin._cookingInteract.Invoke(cs, new object[] { u }); }, out __state))
+                            delegate { ChestReachPlugin._cookingInteract.Invoke(__instance, new object[] { user }); }, out __state))
                     {
                         return true;
                     }
@@ -2522,10 +2508,8 @@ namespace ChestReach
                             names.Add(c.m_from.m_itemData.m_shared.m_name);
                         }
                     }
-                    Fermenter f = __instance;
-                    Humanoid u = user;
                     if (plugin.BeforeStation(user, __instance, names,
-                            delegate { f.Interact(u, false, false); }, out __state))
+                            delegate { __instance.Interact(user, false, false); }, out __state))
                     {
                         return true;
                     }
@@ -2559,12 +2543,9 @@ namespace ChestReach
                 if (plugin == null || item != null || !plugin.StationsOn(plugin._cfgRefuel)) { return true; }
                 try
                 {
-                    ShieldGenerator sg = __instance;
-                    Switch s = sw;
-                    Humanoid u = user;
                     if (plugin.BeforeStation(user, __instance,
                             ChestReachPlugin.Names(__instance.m_fuelItems),
-                            delegate { ChestReachPlugin._shieldAddFuel.Invoke(sg, new object[] { s, u, null }); }, out __state))
+                            delegate { ChestReachPlugin._shieldAddFuel.Invoke(__instance, new object[] { sw, user, null }); }, out __state))
                     {
                         return true;
                     }
@@ -2620,10 +2601,8 @@ namespace ChestReach
                         }
                     }
 
-                    Turret t = __instance;
-                    Humanoid u = user;
                     if (plugin.BeforeStation(user, __instance, names,
-                            delegate { t.UseItem(u, null); }, out __state))
+                            delegate { __instance.UseItem(user, null); }, out __state))
                     {
                         return true;
                     }
