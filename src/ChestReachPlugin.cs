@@ -74,7 +74,7 @@ namespace ChestReach
 
         private ConfigEntry<bool> _cfgCarts;
         private ConfigEntry<bool> _cfgShips;
-        private ConfigEntry<bool> _cfgDungeon;
+        private ConfigEntry<bool> _cfgWorldChests;
         private ConfigEntry<bool> _cfgWardAll;
         private ConfigEntry<string> _cfgExcluded;
 
@@ -166,7 +166,7 @@ namespace ChestReach
                 "Take from carts."));
             _cfgShips = Synced(Config.Bind("05 Chests", "IncludeShips", true,
                 "Take from the storage of ships."));
-            _cfgDungeon = Synced(Config.Bind("05 Chests", "IncludeWorldChests", true,
+            _cfgWorldChests = Synced(Config.Bind("05 Chests", "IncludeWorldChests", true,
                 "Take from chests the world placed (dungeons, villages), not only from those built by players."));
             _cfgWardAll = Synced(Config.Bind("05 Chests", "RequireWardAccess", false,
                 "Require access to the ward for every chest. The game asks it only of the chests that check wards; those are always respected."));
@@ -464,7 +464,7 @@ namespace ChestReach
               .Append("; stations ").Append(F(StationRange)).Append(" m: refuel ").Append(OnOff(Eff(_cfgRefuel)))
               .Append(", ore ").Append(OnOff(Eff(_cfgLoad))).Append(", cook ").Append(OnOff(Eff(_cfgCook)))
               .Append("; carts ").Append(OnOff(Eff(_cfgCarts))).Append(", ships ").Append(OnOff(Eff(_cfgShips)))
-              .Append(", world chests ").Append(OnOff(Eff(_cfgDungeon))).Append(", ward for all ").Append(OnOff(Eff(_cfgWardAll)))
+              .Append(", world chests ").Append(OnOff(Eff(_cfgWorldChests))).Append(", ward for all ").Append(OnOff(Eff(_cfgWardAll)))
               .Append("; excluded ").Append(Excluded.Count)
               .Append("; repair all ").Append(OnOff(Eff(_cfgRepairAll)))
               .Append(", area repair ").Append(OnOff(Eff(_cfgAreaRepair))).Append(" ").Append(F(Eff(_cfgAreaRepairRadius))).Append(" m.");
@@ -1033,7 +1033,7 @@ namespace ChestReach
             if (b.Tomb) { return false; }
             if (b.Cart && !Eff(_cfgCarts)) { return false; }
             if (b.Ship && !Eff(_cfgShips)) { return false; }
-            if (b.World && !Eff(_cfgDungeon)) { return false; }
+            if (b.World && !Eff(_cfgWorldChests)) { return false; }
             if (Excluded.Contains(b.Prefab)) { return false; }
 
             Container c = b.C;
